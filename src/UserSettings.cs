@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Windows;
 using System.Windows.Controls;
 using TordaVan.Patch.IO;
 

@@ -86,10 +86,10 @@ public static class PatchServer
 
     private static string Manifest(string channel)
     {
-        var text = new StringBuilder();
-
         if (!Directory.Exists(channel))
             return string.Empty;
+
+        var text = new StringBuilder();
 
         foreach (var file in Directory.GetFiles(channel, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
         {
