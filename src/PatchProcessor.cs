@@ -36,6 +36,8 @@ namespace TordaVan.Patch.Client
             {
                 var ui = client.UI;
                 var settings = UserSettings.PatchSettings;
+                var server = client.Server;
+                var root = Installer.InstallPath;
                 var items = Queue.Where(d => d.Apply).ToList();
                 var total = items.Sum(d => d.RemoteSize);
                 var done = 0L;
@@ -57,7 +59,7 @@ namespace TordaVan.Patch.Client
 
                         try
                         {
-                            item.Download(client.Server, Installer.InstallPath, settings.FileBufferSize, (bytes, size) =>
+                            item.Download(server, root, settings.FileBufferSize, (bytes, size) =>
                             {
                                 var sum = Interlocked.Add(ref done, bytes - last);
                                 last = bytes;
