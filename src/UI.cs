@@ -120,8 +120,9 @@ namespace TordaVan.Patch.Client
         public UI()
         {
             Handle = new Forms.NativeWindow();
-            // This native wrapper is the owner passed to the Windows Forms folder dialog.
-            Handle.AssignHandle(new WindowInteropHelper(this).Handle);
+            // This native wrapper is the owner passed to the Windows Forms folder dialog. EnsureHandle
+            // creates the window's HWND now, before the window is shown.
+            Handle.AssignHandle(new WindowInteropHelper(this).EnsureHandle());
 
             // Application resources are copied into the window's own dictionary before
             // InitializeComponent. Direct lookups through this.Resources, such as the "GlobalFont"
@@ -800,8 +801,10 @@ namespace TordaVan.Patch.Client
             value = value ?? string.Empty;
             value = value.Trim();
             // The args are applied before the empty check, so a format that expands to whitespace
-            // only clears the label and is not logged.
-            value = string.Format(value, args);
+            // only clears the label and is not logged. A message without args is shown as it is,
+            // braces included.
+            if (args.Length > 0)
+                value = string.Format(value, args);
 
             if (string.IsNullOrWhiteSpace(value))
             {
