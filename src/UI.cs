@@ -772,22 +772,22 @@ namespace TordaVan.Patch.Client
                 IsWorking);
         }
 
-        void UpdateButton(bool w, string check, Image o)
+        void UpdateButton(bool w, string exePath, Image button)
         {
             // LaunchClient is always hidden here. Any other button is hidden while work runs or
             // when its executable is missing.
-            var state = w || o == LaunchClient;
-            if (state || !File.Exists(Installer.CombinePath(check)))
+            var state = w || button == LaunchClient;
+            if (state || !File.Exists(Installer.CombinePath(exePath)))
             {
-                o.Visibility = Visibility.Collapsed;
+                button.Visibility = Visibility.Collapsed;
                 // With RenderTransformOrigin 0.5,0.5, a zero X scale squeezes the image to its
                 // centre line.
-                o.RenderTransform = new ScaleTransform(0.0, 1.0);
+                button.RenderTransform = new ScaleTransform(0.0, 1.0);
             }
             else
             {
-                o.Visibility = Visibility.Visible;
-                o.RenderTransform = new ScaleTransform(1.0, 1.0);
+                button.Visibility = Visibility.Visible;
+                button.RenderTransform = new ScaleTransform(1.0, 1.0);
             }
         }
 
@@ -830,10 +830,10 @@ namespace TordaVan.Patch.Client
             // The label keeps the text up to and including "Failed:" (7 characters). For example,
             // "Download Failed: timeout" shows "Download Failed:", while the log keeps the whole
             // line.
-            int domainIndex = value.IndexOf("Failed:", StringComparison.OrdinalIgnoreCase);
+            int failedIndex = value.IndexOf("Failed:", StringComparison.OrdinalIgnoreCase);
 
-            if (domainIndex > -1)
-                value = value.Substring(0, domainIndex + 7);
+            if (failedIndex > -1)
+                value = value.Substring(0, failedIndex + 7);
 
             Dispatcher?.BeginInvoke(new Action<string>(v => { Status.Content = v; }), value);
         }
@@ -1046,9 +1046,9 @@ namespace TordaVan.Patch.Client
 
                 var found = false;
 
-                foreach (var frame in FindChildren<CheckBox>(row, "ToggleApplySingle"))
+                foreach (var box in FindChildren<CheckBox>(row, "ToggleApplySingle"))
                 {
-                    if (frame != cb)
+                    if (box != cb)
                         continue;
 
                     foreach (var cell in FindChildren<DataGridCell>(row, ".*"))
