@@ -345,7 +345,7 @@ namespace TordaVan.Patch.Client
 
             Action<FrameworkElement, bool> action = (e, v) => { e.IsEnabled = v; };
 
-            dispatcher.Invoke(action, element, (enabled != null && true == enabled));
+            dispatcher.Invoke(action, element, enabled == true);
         }
         #endregion
 
